@@ -33,6 +33,18 @@ namespace USB_Adapter_Test
 
         #region Events
 
+        /// <summary>Opens the EV2400 adapter and keeps it as the transport</summary>
+        /// <returns>True when the adapter is connected</returns>
+        public bool Connect()
+        {
+            transport = new UsbTransport.EV2400();
+            usbStatus = transport.open();
+            if (0 != usbStatus)
+            {
+                transport = null;
+            }
+            return (null != transport);
+        }
 
         /// <summary>Writes the EEPROM registers, verifies them and programs the OTP EEPROM</summary>
         /// <returns>True for success</returns>
