@@ -58,6 +58,7 @@ namespace USB_Adapter_Test.Tests
         {
             byte data = 0;
             Assert.Equal(0, adapter.I2C_Write(0x05, 0xA5, true));
+            Assert.Equal(EV2400.LogicLevel.Lo, ReadPins()[4]);
             Assert.Equal(0, adapter.I2C_Read(0x05, ref data, true));
 
             Assert.Equal(0xA5, data);
