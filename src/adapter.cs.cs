@@ -145,10 +145,17 @@ namespace USB_Adapter_Test
 
         /// <summary>
         /// Runs only the burn pulse, without writing or verifying the registers first; the result
-        /// reports only whether the PROG_USER write succeeded.
+        /// is false with no device connected, else it reports only whether the PROG_USER write
+        /// succeeded.
         /// </summary>
         public bool ProgramDevice()
         {
+            if (null == transport)
+            {
+                MessageBox.Show("Device not connected, try to connect device", "bq77910-bq77908 Programmer V1.20");
+                return false;
+            }
+
             GpioWrite(GPIO4_ON);
 
             //Program OTP EEPRom
@@ -158,6 +165,7 @@ namespace USB_Adapter_Test
                 return false;
             }
 
+            System.Threading.Thread.Sleep(10);
             GpioWrite(GPIO4_ON | GPIO5_ON);
 
             System.Threading.Thread.Sleep(25);

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Windows.Forms;
 using UsbTransport;
 using Xunit;
 
@@ -45,12 +47,38 @@ namespace USB_Adapter_Test.Tests
         [Fact]
         public void ProgramDevice_WritesProgUserAndDropsThePins()
         {
+            Stopwatch watch = Stopwatch.StartNew();
             Assert.True(adapter.ProgramDevice());
+            // 10 ms settle, 25 ms pulse, 10 ms after it
+            Assert.True(watch.ElapsedMilliseconds >= 45);
 
             byte data = 0;
             Assert.Equal(0, adapter.I2C_Read(Adapter.EEPROM_CTRL, ref data, false));
             Assert.Equal(0x41, data);
             AssertGpio4And5(EV2400.LogicLevel.Lo);
+        }
+
+        [Fact]
+        public void ProgramDeviceAndProgramDeviceAll_WithNoAdapter_ShowTheBoxAndReturnFalse()
+        {
+            Adapter unconnected = new Adapter();
+            int boxes = 0;
+            using (Timer timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    if (0 != Application.OpenForms.Count)
+                    {
+                        boxes++;
+                        Application.OpenForms[0].Close();
+                    }
+                };
+                timer.Start();
+
+                Assert.False(unconnected.ProgramDevice());
+                Assert.False(unconnected.ProgramDeviceAll(new byte[10]));
+            }
+            Assert.Equal(2, boxes);
         }
 
         [Fact]
