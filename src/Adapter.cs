@@ -75,7 +75,7 @@ namespace USB_Adapter_Test
             }
 
             //Verify EEPRom Content
-            if (0 != I2C_Write((byte)(EEPROM_CTRL), (byte)0x62, false))
+            if (0 != I2C_Write(EEPROM_CTRL, VOLATILE_READ, false))
             {
                 GpioWrite(GPIO4_OFF);
                 return false;              
@@ -97,7 +97,7 @@ namespace USB_Adapter_Test
             }
 
             //Program OTP EEPRom
-            if (0 != I2C_Write((byte)(EEPROM_CTRL), (byte)PROG_USER, false))
+            if (0 != I2C_Write(EEPROM_CTRL, PROG_USER, false))
             {
                 GpioWrite(GPIO4_OFF);
                 
@@ -114,7 +114,7 @@ namespace USB_Adapter_Test
 
             // Writing EE_PROG to the control register ends the programming step, so the read-back
             // below checks what the OTP burn left in the registers.
-            if (0 != I2C_Write((byte)(EEPROM_CTRL), (byte)EE_PROG, false))
+            if (0 != I2C_Write(EEPROM_CTRL, EE_PROG, false))
             {
                 GpioWrite(GPIO4_OFF);
                 return false;             
@@ -159,7 +159,7 @@ namespace USB_Adapter_Test
             GpioWrite(GPIO4_ON);
 
             //Program OTP EEPRom
-            if (0 != I2C_Write((byte)(EEPROM_CTRL), (byte)PROG_USER, false))
+            if (0 != I2C_Write(EEPROM_CTRL, PROG_USER, false))
             {
                 GpioWrite(GPIO4_OFF);
                 return false;
